@@ -32,12 +32,12 @@ public class TelemetryComponent : MonoBehaviour
     }
 
     /// <summary>
-    /// Empty on purpose of the shown code: the delegate is registered so native code has a target,
-    /// but the configuration text is dropped.
+    /// Native code calls this after Start with the user-specific configuration as JSON text.
     /// </summary>
     [AOT.MonoPInvokeCallback(typeof(CyveVo.CSharpIntegration.Telemetry.OnUserSpecificConfigurationAvailableDelegate))]
     static void OnUserSpecificConfigurationAvailable(string UserSpecificConfigurationJSONString)
     {
+        Debug.LogFormat("User-specific configuration: {0}", UserSpecificConfigurationJSONString);
     }
 
     public void Init()
@@ -52,6 +52,7 @@ public class TelemetryComponent : MonoBehaviour
             // The log callback is set before any other native call so their messages reach the
             // Unity console.
             SingletonLogHandler.SetGlobalLogCallback(Log);
+            CyveVo.CSharpIntegration.AssertHandler.GetInstance().SetGlobalAssertCallback(Assert);
 
             CyveVo.CSharpIntegration.MemoryManager SingletonMemoryManager = CyveVo.CSharpIntegration.MemoryManager.GetInstance();
             // If the pool cannot be built, nothing else is initialized and the singleton stays

@@ -18,6 +18,7 @@ namespace CyveVo.CSharpIntegration
             AssertHandler_SetGlobalAssertCallback(IntPtr AssertCallbackIntPtr);
 
         static AssertHandler SingletonInstance = null;
+        AssertDelegate AssertCallback;
         /// <summary>
         /// Not thread-safe: two threads racing here can each construct an instance.
         /// </summary>
@@ -41,11 +42,12 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// The native side keeps only the raw pointer, so the caller must keep the delegate alive,
-        /// for example as a static method, or the pointer can go stale after garbage collection.
+        /// The native side keeps only the raw pointer, so the handler keeps the delegate alive, or
+        /// the pointer can go stale after garbage collection.
         /// </summary>
         public void SetGlobalAssertCallback(AssertDelegate AssertCallbackDelegate)
         {
+            AssertCallback = AssertCallbackDelegate;
             IntPtr AssertCallbackIntPtr = Marshal.GetFunctionPointerForDelegate(AssertCallbackDelegate);
             AssertHandler_SetGlobalAssertCallback(AssertCallbackIntPtr);
         }

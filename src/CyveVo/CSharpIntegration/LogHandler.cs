@@ -16,6 +16,7 @@ namespace CyveVo.CSharpIntegration
             LogHandler_SetGlobalLogCallback(IntPtr LogCallbackIntPtr);
 
         static LogHandler SingletonInstance = null;
+        LogDelegate LogCallback;
         public static LogHandler GetInstance()
         {
             if (SingletonInstance == null)
@@ -36,10 +37,11 @@ namespace CyveVo.CSharpIntegration
 
         /// <summary>
         /// Only the function pointer crosses to native code; the delegate must outlive every native
-        /// log call.
+        /// log call, so the handler keeps it.
         /// </summary>
         public void SetGlobalLogCallback(LogDelegate LogCallbackDelegate)
         {
+            LogCallback = LogCallbackDelegate;
             IntPtr LogCallbackIntPtr = Marshal.GetFunctionPointerForDelegate(LogCallbackDelegate);
             LogHandler_SetGlobalLogCallback(LogCallbackIntPtr);
         }

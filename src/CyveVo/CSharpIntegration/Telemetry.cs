@@ -15,6 +15,7 @@ namespace CyveVo.CSharpIntegration
         /// unchecked, even when zero.
         /// </summary>
         IntPtr TelemetryImplIntPtr;
+        OnUserSpecificConfigurationAvailableDelegate OnUserSpecificConfigurationAvailableCallback;
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl)]
         private static extern ulong Telemetry_GetTelemetryInstanceID(IntPtr TelemetryIntPtr);
@@ -187,11 +188,12 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// Native code keeps the raw pointer, so the delegate must outlive the instance; the
-        /// component passes a static method.
+        /// Native code keeps the raw pointer, so the delegate must outlive the instance; this
+        /// wrapper keeps it.
         /// </summary>
         public void SetOnUserSpecificConfigurationAvailableCallback(OnUserSpecificConfigurationAvailableDelegate OnUserSpecificConfigurationAvailableCallbackDelegate)
         {
+            OnUserSpecificConfigurationAvailableCallback = OnUserSpecificConfigurationAvailableCallbackDelegate;
             IntPtr OnUserSpecificConfigurationAvailableCallbackIntPtr = Marshal.GetFunctionPointerForDelegate(OnUserSpecificConfigurationAvailableCallbackDelegate);
             Telemetry_SetOnUserSpecificConfigurationAvailableCallback(TelemetryImplIntPtr, OnUserSpecificConfigurationAvailableCallbackIntPtr);
         }
