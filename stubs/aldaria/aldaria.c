@@ -28,6 +28,7 @@ enum { HOLDS_NOTHING, HOLDS_TELEMETRY, HOLDS_STREAM };
 /* The table of live objects: every block of the pool and what it holds. */
 typedef struct { char *Address; uint32_t Size; int Holds; } Block;
 
+/* Both kinds of object begin with their id. */
 typedef struct {
     uint64_t ID;
     int bStarted, bPaused, bTerminated;
@@ -81,27 +82,38 @@ static Block *FindBlock(const void *Address, int Holds)
     return NULL;
 }
 
+static uint64_t HeldID(const Block *Held)
+{
+    return *(const uint64_t *)Held->Address;
+}
+
+static const char *HeldKind(int Holds)
+{
+    return Holds == HOLDS_STREAM ? "stream" : "instance";
+}
+
 static Block *FindBlockByID(uint64_t ID, int Holds)
 {
     uint32_t Index;
-    for (Index = 0; Index < BlockNum; Index++) {
-        Block *Candidate = &Blocks[Index];
-        if (Candidate->Holds == Holds && ID == (Holds == HOLDS_TELEMETRY ? ((Telemetry *)Candidate->Address)->ID
-                                                                          : ((TelemetryStream *)Candidate->Address)->ID))
-            return Candidate;
-    }
+    for (Index = 0; Index < BlockNum; Index++)
+        if (Blocks[Index].Holds == Holds && HeldID(&Blocks[Index]) == ID)
+            return &Blocks[Index];
     return NULL;
 }
 
-/* The first free block that is large enough, zeroed, or NULL with no pool or no such block. */
-static void *TakeBlock(size_t Size, int Holds)
+/* A new object with the next id in the first free block that is large enough, or NULL. */
+static void *CreateInBlock(size_t Size, int Holds, uint64_t *NextID)
 {
     uint32_t Index;
     for (Index = 0; Index < BlockNum; Index++)
         if (Blocks[Index].Holds == HOLDS_NOTHING && Blocks[Index].Size >= Size) {
             Blocks[Index].Holds = Holds;
-            return memset(Blocks[Index].Address, 0, Size);
+            memset(Blocks[Index].Address, 0, Size);
+            *(uint64_t *)Blocks[Index].Address = (*NextID)++;
+            Log("TelemetryManager", "%s %llu created", HeldKind(Holds), (unsigned long long)HeldID(&Blocks[Index]));
+            return Blocks[Index].Address;
         }
+    Log("TelemetryManager", "no free memory pool block for a %s", HeldKind(Holds));
     return NULL;
 }
 
@@ -116,12 +128,9 @@ static void CloseTelemetryStream(TelemetryStream *Stream)
 
 static void DestroyBlock(Block *Destroyed)
 {
-    if (Destroyed->Holds == HOLDS_STREAM) {
+    if (Destroyed->Holds == HOLDS_STREAM)
         CloseTelemetryStream((TelemetryStream *)Destroyed->Address);
-        Log("TelemetryManager", "stream %llu destroyed", (unsigned long long)((TelemetryStream *)Destroyed->Address)->ID);
-    } else {
-        Log("TelemetryManager", "instance %llu destroyed", (unsigned long long)((Telemetry *)Destroyed->Address)->ID);
-    }
+    Log("TelemetryManager", "%s %llu destroyed", HeldKind(Destroyed->Holds), (unsigned long long)HeldID(Destroyed));
     Destroyed->Holds = HOLDS_NOTHING;
 }
 
@@ -241,30 +250,14 @@ int OnlinePlatformManager_Initialize(int bInternalInitialization)
 
 void *TelemetryManager_CreateTelemetryInstance(void)
 {
-    Telemetry *Instance;
     REQUIRE(Blocks != NULL, "no memory pool is constructed", NULL);
-    Instance = TakeBlock(sizeof(Telemetry), HOLDS_TELEMETRY);
-    if (Instance == NULL) {
-        Log("TelemetryManager", "no free memory pool block for a telemetry instance");
-        return NULL;
-    }
-    Instance->ID = NextTelemetryID++;
-    Log("TelemetryManager", "instance %llu created", (unsigned long long)Instance->ID);
-    return Instance;
+    return CreateInBlock(sizeof(Telemetry), HOLDS_TELEMETRY, &NextTelemetryID);
 }
 
 void *TelemetryManager_CreateTelemetryStreamInstance(void)
 {
-    TelemetryStream *Stream;
     REQUIRE(Blocks != NULL, "no memory pool is constructed", NULL);
-    Stream = TakeBlock(sizeof(TelemetryStream), HOLDS_STREAM);
-    if (Stream == NULL) {
-        Log("TelemetryManager", "no free memory pool block for a stream");
-        return NULL;
-    }
-    Stream->ID = NextTelemetryStreamID++;
-    Log("TelemetryManager", "stream %llu created", (unsigned long long)Stream->ID);
-    return Stream;
+    return CreateInBlock(sizeof(TelemetryStream), HOLDS_STREAM, &NextTelemetryStreamID);
 }
 
 void *TelemetryManager_GetTelemetryInstanceByID(uint64_t TelemetryInstanceID)

@@ -66,14 +66,6 @@ namespace CyveVo.Tests
             return Captured.ToString();
         }
 
-        Telemetry StartedTelemetry()
-        {
-            MemoryManager.GetInstance().ConstructMemoryPool();
-            Telemetry Instance = Keep(Manager.CreateTelemetryInstance());
-            Assert.True(Instance.Start("Game", "Build"));
-            return Instance;
-        }
-
         [Fact]
         public void ComponentSessionStartsSyncsAndReleases()
         {
@@ -172,7 +164,9 @@ namespace CyveVo.Tests
         [Fact]
         public void TelemetrySessionRecordsPausesAndReleases()
         {
-            Telemetry Instance = StartedTelemetry();
+            MemoryManager.GetInstance().ConstructMemoryPool();
+            Telemetry Instance = Keep(Manager.CreateTelemetryInstance());
+            Assert.True(Instance.Start("Game", "Build"));
             ulong ID = Instance.GetTelemetryInstanceID();
             Assert.True(Instance.SetStateSerialized("level", "{\"depth\":3}"));
             Assert.True(Instance.SubmitSerialized("kill", "\"zombie\""));
