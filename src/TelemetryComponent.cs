@@ -21,7 +21,7 @@ public class TelemetryComponent : MonoBehaviour
     static void Log(string LogChannel, string LogMessage)
     {
 
-        Debug.LogFormat("[{0}{1}]", LogChannel, LogMessage);
+        Debug.LogFormat("[{0}] {1}", LogChannel, LogMessage);
     }
 
     [AOT.MonoPInvokeCallback(typeof(CyveVo.CSharpIntegration.AssertHandler.AssertDelegate))]
@@ -65,8 +65,8 @@ public class TelemetryComponent : MonoBehaviour
 
                 bool bInitializeOnlinePlatformSucceeded = CyveVo.CSharpIntegration.OnlinePlatformManager.GetInstance().Initialize(false);
 
-                // A failed HTTP or online-platform init leaves the singleton null; both calls
-                // still run even if the first one fails.
+                // A failed HTTP or online-platform init leaves the singleton null and releases the
+                // pool; both calls still run even if the first one fails.
                 if (bInitialized && bInitializeOnlinePlatformSucceeded)
                 {
                     CyveVo.CSharpIntegration.TelemetryManager TelemetryManager = CyveVo.CSharpIntegration.TelemetryManager.GetInstance();
@@ -79,6 +79,10 @@ public class TelemetryComponent : MonoBehaviour
                         SingletonTelemetryInstance.SetOnUserSpecificConfigurationAvailableCallback(OnUserSpecificConfigurationAvailable);
                         SingletonTelemetryInstance.Start("Deepzombie", "unknown_build");
                     }
+                }
+                else
+                {
+                    SingletonMemoryManager.Release();
                 }
             }
         }

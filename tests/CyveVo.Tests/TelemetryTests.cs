@@ -66,6 +66,14 @@ namespace CyveVo.Tests
             return Captured.ToString();
         }
 
+        // Runs the finalizers of the wrappers that Action made and dropped.
+        static void CollectDropped(Action Action)
+        {
+            Action();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
         [Fact]
         public void ComponentSessionStartsSyncsAndReleases()
         {
@@ -135,6 +143,11 @@ namespace CyveVo.Tests
             Assert.True(Keep(Manager.CreateTelemetryInstance()).IsValid());
             Assert.False(Keep(Manager.CreateTelemetryInstance()).IsValid());
 
+            // A second manager, as two threads racing through GetInstance make, is dropped.
+            CollectDropped(() => Activator.CreateInstance(typeof(MemoryManager), true));
+            Assert.Same(Memory, MemoryManager.GetInstance());
+            Assert.True(Memory.IsMemoryPoolConstructed());
+
             Memory.Release();
             Assert.False(MemoryManager.GetInstance().IsMemoryPoolConstructed());
             Marshal.FreeHGlobal(Heap);
@@ -157,6 +170,19 @@ namespace CyveVo.Tests
             Assert.False(Keep(Manager.GetTelemetryInstanceByID(SecondID)).IsValid());
 
             ulong ThirdID = Keep(Manager.CreateTelemetryInstance()).GetTelemetryInstanceID();
+            // Dropped wrappers of a lookup, of an instance destroyed through the manager and a
+            // second manager leave the live instances alone.
+            Telemetry Fourth = null;
+            CollectDropped(() =>
+            {
+                Manager.GetTelemetryInstanceByID(ThirdID);
+                Manager.DestroyTelemetryInstance(Manager.CreateTelemetryInstance());
+                Fourth = Keep(Manager.CreateTelemetryInstance());
+                Activator.CreateInstance(typeof(TelemetryManager), true);
+            });
+            Assert.True(Keep(Manager.GetTelemetryInstanceByID(ThirdID)).IsValid());
+            Assert.True(Keep(Manager.GetTelemetryInstanceByID(Fourth.GetTelemetryInstanceID())).IsValid());
+
             Manager.Release();
             Assert.False(Keep(Manager.GetTelemetryInstanceByID(ThirdID)).IsValid());
         }
@@ -210,6 +236,19 @@ namespace CyveVo.Tests
             ulong SecondID = Keep(Manager.CreateTelemetryStreamInstance()).GetTelemetryStreamInstanceID();
             Assert.True(Manager.DestroyTelemetryStreamInstanceByID(SecondID));
             Assert.False(Keep(Manager.GetTelemetryStreamInstanceByID(SecondID)).IsValid());
+
+            // Dropped wrappers of a lookup and of a stream destroyed through the manager leave the
+            // live streams alone.
+            ulong ThirdID = Keep(Manager.CreateTelemetryStreamInstance()).GetTelemetryStreamInstanceID();
+            TelemetryStream Fourth = null;
+            CollectDropped(() =>
+            {
+                Manager.GetTelemetryStreamInstanceByID(ThirdID);
+                Manager.DestroyTelemetryStreamInstance(Manager.CreateTelemetryStreamInstance());
+                Fourth = Keep(Manager.CreateTelemetryStreamInstance());
+            });
+            Assert.True(Keep(Manager.GetTelemetryStreamInstanceByID(ThirdID)).IsValid());
+            Assert.True(Keep(Manager.GetTelemetryStreamInstanceByID(Fourth.GetTelemetryStreamInstanceID())).IsValid());
         }
 
         [Fact]

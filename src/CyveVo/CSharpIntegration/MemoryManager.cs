@@ -53,7 +53,7 @@ namespace CyveVo.CSharpIntegration
         /// </summary>
         ~MemoryManager()
         {
-            if (SingletonInstance != null)
+            if (SingletonInstance == this)
             {
                 Console.WriteLine("Warning:This is not safe if finalize is used");
                 MemoryManager_Release();
@@ -127,9 +127,9 @@ namespace CyveVo.CSharpIntegration
         {
             if (disposing)
             {
-                // Guarded by the static, so only the first Dispose across all holders calls the
-                // native release; later calls do nothing.
-                if (SingletonInstance != null)
+                // Only the registered singleton calls the native release, once; a second Dispose,
+                // or one of a stale instance, does nothing.
+                if (SingletonInstance == this)
                 {
                     MemoryManager_Release();
                     SingletonInstance = null;

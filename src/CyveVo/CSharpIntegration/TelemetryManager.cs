@@ -61,7 +61,7 @@ namespace CyveVo.CSharpIntegration
         /// </summary>
         ~TelemetryManager()
         {
-            if (SingletonInstance != null)
+            if (SingletonInstance == this)
             {
                 Console.WriteLine("Warning:This is not safe if finalize is used");
                 TelemetryManager_Release();
@@ -83,13 +83,15 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// An unknown id yields a wrapper whose IsValid is false if native returns zero.
+        /// An unknown id yields a wrapper whose IsValid is false if native returns zero. The stream
+        /// stays owned by the wrapper that created it, so this one is not finalized.
         /// </summary>
         public TelemetryStream GetTelemetryStreamInstanceByID(ulong TelemetryStreamInstanceID)
         {
             IntPtr TelemetryStreamImplIntPtr = TelemetryManager_GetTelemetryStreamInstanceByID(TelemetryStreamInstanceID);
 
             TelemetryStream TelemetryStreamInstance = new TelemetryStream(TelemetryStreamImplIntPtr);
+            GC.SuppressFinalize(TelemetryStreamInstance);
 
             return TelemetryStreamInstance;
         }
@@ -101,7 +103,8 @@ namespace CyveVo.CSharpIntegration
 
         /// <summary>
         /// Null or invalid streams return false without a native call. Setting the parameter to
-        /// null affects only the local copy, so the caller's wrapper keeps its pointer.
+        /// null affects only the local copy, so the caller's wrapper keeps its pointer; its
+        /// finalizer is suppressed so that it does not destroy that pointer again.
         /// </summary>
         public bool DestroyTelemetryStreamInstance(TelemetryStream TelemetryStreamInstance)
         {
@@ -110,6 +113,7 @@ namespace CyveVo.CSharpIntegration
                 return false;
             }
             bool bResult = TelemetryManager_DestroyTelemetryStreamInstanceByID(TelemetryStreamInstance.GetTelemetryStreamInstanceID());
+            GC.SuppressFinalize(TelemetryStreamInstance);
 
             TelemetryStreamInstance = null;
             return bResult;
@@ -128,14 +132,15 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// Every call makes a new managed wrapper; two wrappers for one id each terminate it when
-        /// finalized or disposed.
+        /// Every call makes a new managed wrapper; each terminates the instance when disposed, but
+        /// only the wrapper that created it does so when finalized.
         /// </summary>
         public Telemetry GetTelemetryInstanceByID(ulong TelemetryInstanceID)
         {
             IntPtr TelemetryImplIntPtr = TelemetryManager_GetTelemetryInstanceByID(TelemetryInstanceID);
 
             Telemetry TelemetryInstance = new Telemetry(TelemetryImplIntPtr);
+            GC.SuppressFinalize(TelemetryInstance);
 
             return TelemetryInstance;
         }
@@ -147,7 +152,7 @@ namespace CyveVo.CSharpIntegration
 
         /// <summary>
         /// This destroys only the native instance; the wrapper keeps its pointer, so IsValid still
-        /// returns true afterwards.
+        /// returns true afterwards, but its finalizer no longer terminates that pointer.
         /// </summary>
         public bool DestroyTelemetryInstance(Telemetry TelemetryInstance)
         {
@@ -155,6 +160,7 @@ namespace CyveVo.CSharpIntegration
             {
                 return false;
             }
+            GC.SuppressFinalize(TelemetryInstance);
             return TelemetryManager_DestroyTelemetryInstanceByID(TelemetryInstance.GetTelemetryInstanceID());
         }
 
@@ -170,12 +176,11 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// Unlike MemoryManager there is no static guard, so each Dispose calls the native release
-        /// again.
+        /// As in MemoryManager, only the registered singleton calls the native release, once.
         /// </summary>
         protected void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && SingletonInstance == this)
             {
                 TelemetryManager_Release();
                 SingletonInstance = null;

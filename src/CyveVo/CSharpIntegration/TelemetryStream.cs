@@ -42,8 +42,8 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// Runs even when the pointer is zero or the stream was already destroyed by id, passing
-        /// that pointer to native destroy.
+        /// Runs even when the pointer is zero or the stream was already destroyed by bare id,
+        /// passing that pointer to native destroy; lookups and manager destroys suppress it.
         /// </summary>
         ~TelemetryStream()
         {
