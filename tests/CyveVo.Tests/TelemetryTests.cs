@@ -160,14 +160,14 @@ namespace CyveVo.Tests
             MemoryManager.GetInstance().ConstructMemoryPool();
             Telemetry First = Keep(Manager.CreateTelemetryInstance());
             ulong FirstID = First.GetTelemetryInstanceID();
-            Assert.Equal(FirstID, Keep(Manager.GetTelemetryInstanceByID(FirstID)).GetTelemetryInstanceID());
+            Assert.Equal(FirstID, Manager.GetTelemetryInstanceByID(FirstID).GetTelemetryInstanceID());
             Assert.True(Manager.DestroyTelemetryInstance(First));
-            Assert.False(Keep(Manager.GetTelemetryInstanceByID(FirstID)).IsValid());
+            Assert.False(Manager.GetTelemetryInstanceByID(FirstID).IsValid());
 
             ulong SecondID = Keep(Manager.CreateTelemetryInstance()).GetTelemetryInstanceID();
             Assert.NotEqual(FirstID, SecondID);
             Assert.True(Manager.DestroyTelemetryInstanceByID(SecondID));
-            Assert.False(Keep(Manager.GetTelemetryInstanceByID(SecondID)).IsValid());
+            Assert.False(Manager.GetTelemetryInstanceByID(SecondID).IsValid());
 
             ulong ThirdID = Keep(Manager.CreateTelemetryInstance()).GetTelemetryInstanceID();
             // Dropped wrappers of a lookup, of an instance destroyed through the manager and a
@@ -180,11 +180,11 @@ namespace CyveVo.Tests
                 Fourth = Keep(Manager.CreateTelemetryInstance());
                 Activator.CreateInstance(typeof(TelemetryManager), true);
             });
-            Assert.True(Keep(Manager.GetTelemetryInstanceByID(ThirdID)).IsValid());
-            Assert.True(Keep(Manager.GetTelemetryInstanceByID(Fourth.GetTelemetryInstanceID())).IsValid());
+            Assert.True(Manager.GetTelemetryInstanceByID(ThirdID).IsValid());
+            Assert.True(Manager.GetTelemetryInstanceByID(Fourth.GetTelemetryInstanceID()).IsValid());
 
             Manager.Release();
-            Assert.False(Keep(Manager.GetTelemetryInstanceByID(ThirdID)).IsValid());
+            Assert.False(Manager.GetTelemetryInstanceByID(ThirdID).IsValid());
         }
 
         [Fact]
@@ -206,7 +206,7 @@ namespace CyveVo.Tests
 
             Instance.Release();
             Assert.False(Instance.IsValid());
-            Assert.False(Keep(Manager.GetTelemetryInstanceByID(ID)).IsValid());
+            Assert.False(Manager.GetTelemetryInstanceByID(ID).IsValid());
         }
 
         [Fact]
@@ -229,13 +229,13 @@ namespace CyveVo.Tests
             MemoryManager.GetInstance().ConstructMemoryPool();
             TelemetryStream First = Keep(Manager.CreateTelemetryStreamInstance());
             ulong FirstID = First.GetTelemetryStreamInstanceID();
-            Assert.Equal(FirstID, Keep(Manager.GetTelemetryStreamInstanceByID(FirstID)).GetTelemetryStreamInstanceID());
+            Assert.Equal(FirstID, Manager.GetTelemetryStreamInstanceByID(FirstID).GetTelemetryStreamInstanceID());
             Assert.True(Manager.DestroyTelemetryStreamInstance(First));
-            Assert.False(Keep(Manager.GetTelemetryStreamInstanceByID(FirstID)).IsValid());
+            Assert.False(Manager.GetTelemetryStreamInstanceByID(FirstID).IsValid());
 
             ulong SecondID = Keep(Manager.CreateTelemetryStreamInstance()).GetTelemetryStreamInstanceID();
             Assert.True(Manager.DestroyTelemetryStreamInstanceByID(SecondID));
-            Assert.False(Keep(Manager.GetTelemetryStreamInstanceByID(SecondID)).IsValid());
+            Assert.False(Manager.GetTelemetryStreamInstanceByID(SecondID).IsValid());
 
             // Dropped wrappers of a lookup and of a stream destroyed through the manager leave the
             // live streams alone.
@@ -247,8 +247,8 @@ namespace CyveVo.Tests
                 Manager.DestroyTelemetryStreamInstance(Manager.CreateTelemetryStreamInstance());
                 Fourth = Keep(Manager.CreateTelemetryStreamInstance());
             });
-            Assert.True(Keep(Manager.GetTelemetryStreamInstanceByID(ThirdID)).IsValid());
-            Assert.True(Keep(Manager.GetTelemetryStreamInstanceByID(Fourth.GetTelemetryStreamInstanceID())).IsValid());
+            Assert.True(Manager.GetTelemetryStreamInstanceByID(ThirdID).IsValid());
+            Assert.True(Manager.GetTelemetryStreamInstanceByID(Fourth.GetTelemetryStreamInstanceID()).IsValid());
         }
 
         [Fact]
@@ -305,7 +305,7 @@ namespace CyveVo.Tests
             Assert.True(Instance.SubmitSerialized("event", "1"));
 
             // Releasing another wrapper of the same instance terminates and destroys it.
-            Keep(Manager.GetTelemetryInstanceByID(Instance.GetTelemetryInstanceID())).Release();
+            Manager.GetTelemetryInstanceByID(Instance.GetTelemetryInstanceID()).Release();
             Assert.False(Instance.SetStateSerialized("state", "1"));
             Assert.False(Instance.SubmitSerialized("event", "1"));
             Assert.False(Instance.Start("Game", "Build"));
@@ -325,9 +325,9 @@ namespace CyveVo.Tests
         public void UnknownIdsAndHandlesAreRefused()
         {
             MemoryManager.GetInstance().ConstructMemoryPool();
-            Assert.False(Keep(Manager.GetTelemetryInstanceByID(999999)).IsValid());
+            Assert.False(Manager.GetTelemetryInstanceByID(999999).IsValid());
             Assert.False(Manager.DestroyTelemetryInstanceByID(999999));
-            Assert.False(Keep(Manager.GetTelemetryStreamInstanceByID(999999)).IsValid());
+            Assert.False(Manager.GetTelemetryStreamInstanceByID(999999).IsValid());
             Assert.False(Manager.DestroyTelemetryStreamInstanceByID(999999));
             Assert.False(Manager.DestroyTelemetryStreamInstance(null));
         }
