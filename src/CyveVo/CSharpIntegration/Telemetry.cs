@@ -62,9 +62,9 @@ namespace CyveVo.CSharpIntegration
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl)]
         private static extern bool TelemetryManager_DestroyTelemetryInstanceByID(ulong TelemetryInstanceID);
 
-        public Telemetry(IntPtr InTelmetryImplIntPtr)
+        public Telemetry(IntPtr InTelemetryImplIntPtr)
         {
-            TelemetryImplIntPtr = InTelmetryImplIntPtr;
+            TelemetryImplIntPtr = InTelemetryImplIntPtr;
         }
 
         /// <summary>
