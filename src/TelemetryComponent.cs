@@ -61,13 +61,13 @@ public class TelemetryComponent : MonoBehaviour
 
             if (bConstructSucceeded)
             {
-                bool bInitialized = CyveVo.CSharpIntegration.HTTPManager.GetInstance().Initialize(false);
+                bool bInitializeHTTPSucceeded = CyveVo.CSharpIntegration.HTTPManager.GetInstance().Initialize(false);
 
                 bool bInitializeOnlinePlatformSucceeded = CyveVo.CSharpIntegration.OnlinePlatformManager.GetInstance().Initialize(false);
 
                 // A failed HTTP or online-platform init leaves the singleton null and releases the
                 // pool; both calls still run even if the first one fails.
-                if (bInitialized && bInitializeOnlinePlatformSucceeded)
+                if (bInitializeHTTPSucceeded && bInitializeOnlinePlatformSucceeded)
                 {
                     CyveVo.CSharpIntegration.TelemetryManager TelemetryManager = CyveVo.CSharpIntegration.TelemetryManager.GetInstance();
                     // The singleton is assigned before the validity check, so a null native handle
