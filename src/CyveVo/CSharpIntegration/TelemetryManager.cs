@@ -77,9 +77,7 @@ namespace CyveVo.CSharpIntegration
         {
             IntPtr TelemetryStreamImplIntPtr = TelemetryManager_CreateTelemetryStreamInstance();
 
-            TelemetryStream TelemetryStreamInstance = new TelemetryStream(TelemetryStreamImplIntPtr);
-
-            return TelemetryStreamInstance;
+            return new TelemetryStream(TelemetryStreamImplIntPtr);
         }
 
         /// <summary>
@@ -102,9 +100,8 @@ namespace CyveVo.CSharpIntegration
         }
 
         /// <summary>
-        /// Null or invalid streams return false without a native call. Setting the parameter to
-        /// null affects only the local copy, so the caller's wrapper keeps its pointer; its
-        /// finalizer is suppressed so that it does not destroy that pointer again.
+        /// Null or invalid streams return false without a native call. The caller's wrapper keeps
+        /// its pointer; its finalizer is suppressed so that it does not destroy that pointer again.
         /// </summary>
         public bool DestroyTelemetryStreamInstance(TelemetryStream TelemetryStreamInstance)
         {
@@ -115,7 +112,6 @@ namespace CyveVo.CSharpIntegration
             bool bResult = TelemetryManager_DestroyTelemetryStreamInstanceByID(TelemetryStreamInstance.GetTelemetryStreamInstanceID());
             GC.SuppressFinalize(TelemetryStreamInstance);
 
-            TelemetryStreamInstance = null;
             return bResult;
         }
 
@@ -126,9 +122,7 @@ namespace CyveVo.CSharpIntegration
         {
             IntPtr TelemetryImplIntPtr = TelemetryManager_CreateTelemetryInstance();
 
-            Telemetry TelemetryInstance = new Telemetry(TelemetryImplIntPtr);
-
-            return TelemetryInstance;
+            return new Telemetry(TelemetryImplIntPtr);
         }
 
         /// <summary>
